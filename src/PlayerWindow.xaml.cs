@@ -18,6 +18,7 @@ public partial class PlayerWindow : Window, ControlsOverlay.IPlayerCallback
     private readonly string _url;
     private readonly string _title;
     private ControlsOverlay? _controls;
+    private SplashWindow? _splash;
     private readonly DispatcherTimer _saveTimer = new() { Interval = TimeSpan.FromSeconds(5) };
     private bool _enhanceEnabled;
     private bool _stretchToFill;
@@ -74,6 +75,18 @@ public partial class PlayerWindow : Window, ControlsOverlay.IPlayerCallback
             if (!string.IsNullOrWhiteSpace(_url))
             {
                 Mpv.Command(_mpv, "loadfile", _url);
+
+                // اسپلش بارگذاری تا وقتی پخش واقعاً شروع شود
+                _splash = new SplashWindow(this);
+                _splash.Show();
+                var readyTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
+                readyTimer.Tick += (_, _) =>
+                {
+                    if (_mpv != IntPtr.Zero && GetCurrentPosition() <= 0) return;
+                    readyTimer.Stop();
+                    _splash.CompleteAndClose();
+                };
+                readyTimer.Start();
             }
 
             // شروع پخش از موقعیت ادامه‌داده‌شده (کمی بعد از بارگذاری فایل)
@@ -177,6 +190,25 @@ public partial class PlayerWindow : Window, ControlsOverlay.IPlayerCallback
 
         Opt("keep-open", "yes");
         Opt("force-window", "yes");
+    }
+
+    /// <summary>
+    /// پنل مدیریت را دقیقاً روی ناحیهٔ ویدیو می‌نشاند (در حالت بیشینه هم، که Left/Top پنجره درست نیستند).
+    /// </summary>
+    private void SyncOverlayBounds()
+    {
+        if (_controls == null) return;
+        try
+        {
+            var source = PresentationSource.FromVisual(HostBox);
+            if (source?.CompositionTarget == null) return;
+            var topLeft = source.CompositionTarget.TransformFromDevice.Transform(HostBox.PointToScreen(new Point(0, 0)));
+            _controls.Left = topLeft.X;
+            _controls.Top = topLeft.Y;
+            _controls.Width = HostBox.ActualWidth;
+            _controls.Height = HostBox.ActualHeight;
+        }
+        catch { /* موقعیتی که هنوز آماده نیست */ }
     }
 
     // ==================== عملیات پخش ====================
@@ -327,6 +359,7 @@ public partial class PlayerWindow : Window, ControlsOverlay.IPlayerCallback
         catch { }
 
         _saveTimer.Stop();
+        _splash?.CloseNow();
 
         _controls?.StopTimers();
         _controls?.Close();
