@@ -76,28 +76,28 @@ public partial class PlayerWindow : Window, ControlsOverlay.IPlayerCallback
             {
                 Mpv.Command(_mpv, "loadfile", _url);
 
-                // اسپلش بارگذاری تا وقتی پخش واقعاً شروع شود
+                // اسپلش بارگذاری تا وقتی پخش واقعاً شروع شود (یا بارگذاری ناموفق شود)
                 _splash = new SplashWindow(this);
                 _splash.Show();
                 var readyTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
                 readyTimer.Tick += (_, _) =>
                 {
-                    if (_mpv != IntPtr.Zero && GetCurrentPosition() <= 0) return;
+                    if (_mpv != IntPtr.Zero && GetCurrentPosition() <= 0 && !Mpv.GetPropertyBool(_mpv, "idle-active")) return;
                     readyTimer.Stop();
                     _splash.CompleteAndClose();
                 };
                 readyTimer.Start();
             }
 
-            // شروع پخش از موقعیت ادامه‌داده‌شده (کمی بعد از بارگذاری فایل)
+            // شروع پخش از موقعیت ادامه‌داده‌شده (کمی بعد از بارگذاری فایل؛ تا فایل بارگذاری نشده، دوباره تلاش می‌شود)
             if (resume > 0)
             {
                 var resumeTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(1200) };
                 resumeTimer.Tick += (_, _) =>
                 {
-                    resumeTimer.Stop();
-                    try { if (_mpv != IntPtr.Zero) Mpv.mpv_set_property_string(_mpv, "time-pos", resume.ToString(CultureInfo.InvariantCulture)); }
+                    try { if (_mpv != IntPtr.Zero && Mpv.mpv_set_property_string(_mpv, "time-pos", resume.ToString(CultureInfo.InvariantCulture)) < 0) return; }
                     catch { }
+                    resumeTimer.Stop();
                 };
                 resumeTimer.Start();
             }

@@ -100,6 +100,8 @@ public class MpvTests : IClassFixture<PlayingFile>
             Mpv.mpv_set_option_string(ctx, "vo", "null");
             Assert.True(Mpv.mpv_initialize(ctx) >= 0);
             Assert.Equal(0, Mpv.GetPropertyDouble(ctx, "time-pos"));
+            // پرش پیش از بارگذاری خطا برمی‌گرداند؛ تایمر ادامهٔ پخش به همین تکیه دارد
+            Assert.True(Mpv.mpv_set_property_string(ctx, "time-pos", "30") < 0);
             Assert.False(Mpv.GetPropertyBool(ctx, "no-such-property"));
         }
         finally { Mpv.mpv_terminate_destroy(ctx); }
