@@ -53,7 +53,7 @@ public partial class PlayerWindow : Window, ControlsOverlay.IPlayerCallback
             }
 
             // پیکربندی پیش از راه‌اندازی
-            ApplyAndroidOptions();
+            ApplyMpvOptions();
 
             // پنجرهٔ mpv به پنل ویدیو متصل می‌شود (WinForms HwndHost)
             long wid = VideoPanel.Handle.ToInt64();
@@ -127,7 +127,7 @@ public partial class PlayerWindow : Window, ControlsOverlay.IPlayerCallback
     /// <summary>
     /// پیکربندی libmpv پیش از راه‌اندازی: دیکد، کش، مقیاس‌دهی و زیرنویس.
     /// </summary>
-    private void ApplyAndroidOptions()
+    private void ApplyMpvOptions()
     {
         void Opt(string name, string val) => Mpv.mpv_set_option_string(_mpv, name, val);
 
