@@ -302,12 +302,10 @@ public partial class PlayerWindow : Window, ControlsOverlay.IPlayerCallback
         _stretchToFill = !_stretchToFill;
         if (_stretchToFill)
         {
-            Mpv.mpv_set_property_string(_mpv, "video-stretch", "yes");
             Mpv.mpv_set_property_string(_mpv, "keepaspect", "no");
         }
         else
         {
-            Mpv.mpv_set_property_string(_mpv, "video-stretch", "no");
             Mpv.mpv_set_property_string(_mpv, "keepaspect", "yes");
         }
         _controls?.SetScreenModeStretched(_stretchToFill);
