@@ -441,13 +441,12 @@ public sealed class SplashWindow : Window
         CoverOwner();
 
         // به حرکت/تغییر اندازهٔ پنجرهٔ پخش‌گر واکنش نشان می‌دهد
-        var ownerL = owner;
-        ownerL.LocationChanged += OwnerChanged;
-        ownerL.SizeChanged += OwnerChanged;
+        owner.LocationChanged += OwnerChanged;
+        owner.SizeChanged += OwnerChanged;
         Closed += (_, __) =>
         {
-            ownerL.LocationChanged -= OwnerChanged;
-            ownerL.SizeChanged -= OwnerChanged;
+            owner.LocationChanged -= OwnerChanged;
+            owner.SizeChanged -= OwnerChanged;
         };
 
         Loaded += (_, __) =>
